@@ -99,6 +99,11 @@ namespace TestOnOffPower
 
             }
             file.Close();
+            // An earlier run's log in the destination folder is replaced; in the exe's own folder the log is already in place.
+            if (!string.Equals(Path.GetFullPath(destinationPath + "\\Log.txt"), Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "Log.txt"), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(destinationPath + "\\Log.txt");
+            }
             File.Move(AppDomain.CurrentDomain.BaseDirectory + "Log.txt", destinationPath + "\\Log.txt");
             // Exit code is 1 only if the last ping of the final on-cycle succeeded, otherwise 0.
             System.Environment.ExitCode = Convert.ToInt16(StartupOK);

@@ -46,6 +46,8 @@ namespace TestOnOffPower.Tests
         [Fact]
         public void EnduranceRunLogsThirtyOnlineWindowsAndMovesTheLog()
         {
+            Directory.CreateDirectory(Path.Combine(exeDir, "dest"));
+            File.WriteAllText(Path.Combine(exeDir, "dest", "Log.txt"), "earlier run");
             Assert.Equal(1, Run(""));
             Assert.Equal(Enumerable.Range(0, 61).Select(i => i % 2 == 0 ? "high" : "low"), levels);
             Assert.Equal(Enumerable.Repeat(OK, 30), MovedLog());

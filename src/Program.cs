@@ -84,6 +84,7 @@ namespace TestOnOffPower
                         timeout--;
                         Thread.Sleep(1000);
                     }
+                    checkingdevice.Dispose();
                     timeout = 120;
                     if (StartupOK)
                     {
@@ -113,6 +114,7 @@ namespace TestOnOffPower
             Ping newping = new Ping();
 
             PingReply pr = newping.Send(deviceAddress, 500);
+            newping.Dispose();
             if (pr.Status == IPStatus.Success)
             {
                 StartupOK = true;

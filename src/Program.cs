@@ -88,11 +88,11 @@ namespace TestOnOffPower
                     timeout = 120;
                     if (StartupOK)
                     {
-                        file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy-hh:mm:ss") + " OK: Device is online");
+                        file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy-HH:mm:ss") + " OK: Device is online");
                     }
                     else
                     {
-                        file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy-hh:mm:ss") + " Error: Power on but can not see device online");
+                        file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy-HH:mm:ss") + " Error: Power on but can not see device online");
                     }
                 }
                 isonpowe = !isonpowe;

@@ -49,7 +49,7 @@ namespace TestOnOffPower
             DAQTask = new NationalInstruments.DAQmx.Task();
             DAQTask.DOChannels.CreateChannel("Dev2/port1/line0", "waveform", ChannelLineGrouping.OneChannelForAllLines);
             DAQTask.Start();
-            bool isonpowe = false;
+            bool isPowerOn = false;
             Ping newping = new Ping();
             int timeout = 120, count = 60;
             writer = new DigitalSingleChannelWriter(DAQTask.Stream);
@@ -68,9 +68,9 @@ namespace TestOnOffPower
             while (count > 0)
             {
 
-                // isonpowe false writes low (power off); true writes high (power on).
-                writer.BeginWriteSingleSampleSingleLine(true, isonpowe, null, DAQTask);
-                if (isonpowe == false)
+                // isPowerOn false writes low (power off); true writes high (power on).
+                writer.BeginWriteSingleSampleSingleLine(true, isPowerOn, null, DAQTask);
+                if (isPowerOn == false)
                 {
                     Thread.Sleep(30000);
                 }
@@ -95,7 +95,7 @@ namespace TestOnOffPower
                         file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy-HH:mm:ss") + " Error: Power on but can not see device online");
                     }
                 }
-                isonpowe = !isonpowe;
+                isPowerOn = !isPowerOn;
                 count--;
 
             }
